@@ -24,6 +24,10 @@ namespace VADSD
 
 		public int Compare(object x, object y)
 		{
+			long sizeX, sizeY;
+			if (long.TryParse(((ListViewItem)x).SubItems[col].Text, out sizeX)
+				&& long.TryParse(((ListViewItem)y).SubItems[col].Text, out sizeY))
+				return sizeX.CompareTo(sizeY);
 			return String.Compare(
 				((ListViewItem)x).SubItems[col].Text,
 				((ListViewItem)y).SubItems[col].Text);

@@ -384,6 +384,25 @@ namespace VADSD
 			}
 		}
 
+		private void menuItemPaste_Click(object sender, System.EventArgs e)
+		{
+			try
+			{
+				string[] droplist = (string[])Clipboard.GetDataObject().GetData(DataFormats.FileDrop);
+				foreach (string file in droplist)
+				{
+					string name = file.Substring(file.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
+					NTFS.CopyStream(file, CurrentDir + "\\" + fileSelected + ":" + name);
+				}
+				ForceUpdate = true;
+				timerExplorer_Tick(this, null);
+			}
+			catch
+			{
+				labelMessages.Text = "Unable to paste streams";
+			}
+		}
+
 		private void menuItemByName_Click(object sender, System.EventArgs e)
 		{
 			StreamsView.ListViewItemSorter = new ListViewItemComparer(0);
@@ -449,6 +468,15 @@ namespace VADSD
 			IconHandler.LargeImageList = iconList;
 			//Makes sure it is visible at start
 			OnNavigateComplete2(this, ref sender);
+		}
+
+		private void VisualADSDetector_VisibleChanged(object sender, System.EventArgs e)
+		{
+			Explorer.NavigateComplete2 -= new DWebBrowserEvents2_NavigateComplete2EventHandler(OnNavigateComplete2);
+			if (Visible)
+			{
+				Explorer.NavigateComplete2 += new DWebBrowserEvents2_NavigateComplete2EventHandler(OnNavigateComplete2);
+			}
 		}
 
 		private void menuCopy_Click(object sender, System.EventArgs e)
