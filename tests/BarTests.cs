@@ -118,6 +118,9 @@ public class BarTests : IDisposable
 	{
 		SelectEntry("notes.txt");
 		int index = Array.IndexOf(Names, "b.txt");
+		// an edit that ends with no new label keeps the stream
+		Call("StreamsView_AfterLabelEdit", Streams, new LabelEditEventArgs(index));
+		Assert.Equal("hidden", File.ReadAllText(folder + "/notes.txt:b.txt"));
 		Call("StreamsView_AfterLabelEdit", Streams, new LabelEditEventArgs(index, "renamed.txt"));
 		Assert.False(File.Exists(folder + "/notes.txt:b.txt"));
 		Assert.Equal("hidden", File.ReadAllText(folder + "/notes.txt:renamed.txt"));
@@ -163,10 +166,11 @@ public class BarTests : IDisposable
 		Click("menuItemEdit");
 		SelectStreams("a");
 		Click("menuItemOpen");
-		for (int wait = 0; wait < 50 && !(File.Exists(folder + "/out") && File.ReadAllText(folder + "/out").Length == 17); wait++)
+		string output = folder + "/out";
+		for (int wait = 0; wait < 50 && (!File.Exists(output) || new FileInfo(output).Length < 16); wait++)
 			Thread.Sleep(100);
-		Assert.Contains("hidden", File.ReadAllText(folder + "/out"));
-		Assert.Contains("plain text", File.ReadAllText(folder + "/out"));
+		Assert.Contains("hidden", File.ReadAllText(output));
+		Assert.Contains("plain text", File.ReadAllText(output));
 	}
 
 	[Fact]

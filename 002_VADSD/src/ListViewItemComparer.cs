@@ -24,6 +24,7 @@ namespace VADSD
 
 		public int Compare(object x, object y)
 		{
+			// sizes sort as numbers, not as text
 			long sizeX, sizeY;
 			if (long.TryParse(((ListViewItem)x).SubItems[col].Text, out sizeX)
 				&& long.TryParse(((ListViewItem)y).SubItems[col].Text, out sizeY))

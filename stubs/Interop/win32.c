@@ -117,6 +117,10 @@ intptr_t CreateFile(const char *name, uint32_t access, int share, int security, 
 	void *args[] = { mono_string_new(mono_domain_get(), unix_path(name, path)),
 		&mode, &rights, &share, &flags, &error };
 
+	/* as on NTFS, "F:" with no stream name, or a name with a control character, is not valid */
+	for (char *c = path; *c; c++)
+		if ((unsigned char)*c < 32 || (*c == ':' && !c[1]))
+			return -1;
 	return *(intptr_t *)monoio("MonoIO:Open(string,FileMode,FileAccess,FileShare,FileOptions,MonoIOError&)", args);
 }
 
