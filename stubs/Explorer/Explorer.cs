@@ -36,7 +36,7 @@ public class Explorer : Form, IShellFolderViewDual
 			return;
 		this.folder = Path.GetFullPath(folder);
 		FolderView.Items.Clear();
-		foreach (string entry in Directory.GetFileSystemEntries(this.folder).Select(Path.GetFileName).OrderBy(name => name))
+		foreach (string entry in Directory.GetFileSystemEntries(this.folder).Select(Path.GetFileName))
 		{
 			if (!entry.Contains(":"))
 				FolderView.Items.Add(entry);
