@@ -111,6 +111,11 @@ public class BarTests : IDisposable
 		Click("menuDelete");
 		Assert.False(File.Exists(folder + "/notes.txt:b.txt"));
 		Assert.DoesNotContain("b.txt", Names);
+		// a stream that is gone by then is not deleted, and the bar says so
+		File.Delete(folder + "/notes.txt:c.log");
+		SelectStreams("c.log");
+		Click("menuDelete");
+		Assert.Equal("Cannot delete file", Message);
 	}
 
 	[Fact]
@@ -132,6 +137,8 @@ public class BarTests : IDisposable
 	{
 		SelectEntry("notes.txt");
 		SelectStreams("a", "b.txt");
+		// a longer file already there is replaced, not overwritten in part
+		File.WriteAllText(folder + "/temp/a", "an older and longer text");
 		Click("menuCopy");
 		string temp = Environment.GetEnvironmentVariable("TEMP");
 		Assert.Equal("plain text", File.ReadAllText(temp + "/a"));
@@ -194,6 +201,7 @@ public class BarTests : IDisposable
 		explorer.Navigate(folder + "/sub");
 		SelectEntry(null);
 		Assert.Equal("No File/Directory Selected", Message);
+		Assert.Empty(Names);
 		SelectEntry("inner");
 		Assert.Equal(new[] { "deep.log" }, Names);
 	}

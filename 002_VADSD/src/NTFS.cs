@@ -132,11 +132,11 @@ namespace VADSD
 				return null;
 			}
 
+			int lContext = 0;
 			try
 			{
 				WIN32_STREAM_ID StreamINFO = new WIN32_STREAM_ID();
 				int lSize = Marshal.SizeOf(StreamINFO);
-				int lContext = 0;
 
 				bool fResult = true;
 				while (fResult)
@@ -154,8 +154,8 @@ namespace VADSD
 						{
 							BackupRead(FileHandle, pName, StreamINFO.dwStreamNameSize, ref lRead, false, false, ref lContext);
 							
-							char[] cName = new char[StreamINFO.dwStreamNameSize];
-							Marshal.Copy(pName, cName, 0, StreamINFO.dwStreamNameSize);
+							char[] cName = new char[StreamINFO.dwStreamNameSize / 2];
+							Marshal.Copy(pName, cName, 0, cName.Length);
                             
 							string sName = new string(cName);
 							int index;
@@ -193,6 +193,9 @@ namespace VADSD
 			}
 			finally
 			{
+				// abort releases the context that BackupRead allocated
+				int lRead = 0;
+				BackupRead(FileHandle, IntPtr.Zero, 0, ref lRead, true, false, ref lContext);
 				CloseHandle(FileHandle);
 			}
 			return (ADS[])result.ToArray(typeof(ADS));
@@ -200,32 +203,42 @@ namespace VADSD
 
 		public static bool CopyStream(string Source, string Destination)
 		{
+			IntPtr test = (IntPtr)(-1), destinationHandle = (IntPtr)(-1);
+			FileStream source = null, destination = null;
 			try
 			{
-				IntPtr test, destinationHandle;
-				FileStream source, destination;
-
 				test = CreateFile(Source, FileAccessAPI.GENERIC_READ, FileShare.Read,0 , FileMode.Open, FileFlags.BackupSemantics, 0);
+				if ((int)test == -1)
+					throw new IOException("Cannot open " + Source);
 				destinationHandle = CreateFile(Destination, FileAccessAPI.GENERIC_WRITE, FileShare.Write, 0,FileMode.OpenOrCreate, FileFlags.BackupSemantics, 0);
+				if ((int)destinationHandle == -1)
+					throw new IOException("Cannot open " + Destination);
 
-				//Lets create a FileStream obkect from the input file string
-				source = new FileStream(test, System.IO.FileAccess.Read, true);
-				destination = new FileStream(destinationHandle, System.IO.FileAccess.Write, true);
+				//Lets create a FileStream obkect from the input file string; the handles are closed below
+				source = new FileStream(test, System.IO.FileAccess.Read, false);
+				destination = new FileStream(destinationHandle, System.IO.FileAccess.Write, false);
 
 				byte[] Byte =  new byte[source.Length];
 				source.Read(Byte, 0, Byte.Length);
 				destination.Write(Byte, 0, Byte.Length);
+				// cut off what a longer destination held beyond the copy
+				destination.SetLength(Byte.Length);
 				destination.Close();
 				source.Close();
-				CloseHandle(test);
-				CloseHandle(destinationHandle);
 
 				return true;
 			}
-			catch (IOException e)
+			catch (Exception e)
 			{
 				System.Windows.Forms.MessageBox.Show(e.Message);
 				return false;
+			}
+			finally
+			{
+				if (destination != null) destination.Close();
+				if (source != null) source.Close();
+				if ((int)test != -1) CloseHandle(test);
+				if ((int)destinationHandle != -1) CloseHandle(destinationHandle);
 			}
 		}
 
@@ -233,7 +246,8 @@ namespace VADSD
 		{  
 			try
 			{
-				DeleteFile(filename);
+				if (!DeleteFile(filename))
+					throw new System.IO.IOException();
 			}
 			catch
 			{

@@ -83,6 +83,7 @@ namespace VADSD
 			if (CurrentDir.Length > 0)
 			{
 				fileSelected = "";
+				StreamsView.Items.Clear();
 				if (NTFS.FileSystem(CurrentDir[0].ToString()) == "NTFS")
 				{
 					timerExplorer.Start();
@@ -508,10 +509,13 @@ namespace VADSD
 		{
 			try
 			{
+				// a cancelled edit renames nothing
+				if (e.Label == null)
+					return;
 				string oldname = StreamsView.Items[e.Item].SubItems[1].Text;
 				string newname = e.Label;
-				NTFS.CopyStream(oldname, CurrentDir + "\\" + fileSelected + ":" + newname);
-				NTFS.DeleteStream(oldname);
+				if (NTFS.CopyStream(oldname, CurrentDir + "\\" + fileSelected + ":" + newname))
+					NTFS.DeleteStream(oldname);
 				ForceUpdate = true;
 				timerExplorer_Tick(this, null);
 			}

@@ -147,6 +147,12 @@ int BackupRead(intptr_t handle, uint8_t *buffer, int bytes, int *read, int abort
 	int k = *context / 2;
 
 	*read = 0;
+	/* abort ends the reading and releases the context */
+	if (abort)
+	{
+		*context = 0;
+		return 1;
+	}
 	if (*context & 1)
 	{
 		stream_path(handle, k - 1, path);
