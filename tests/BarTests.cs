@@ -164,8 +164,8 @@ public class BarTests : IDisposable
 		// the Notepad stand-in, its output kept in a file
 		string bin = Directory.CreateDirectory(folder + "/bin").FullName;
 		string stubs = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory + "/../stubs");
-		File.WriteAllText(bin + "/notepad.exe ", "#!/bin/sh\n\"" + stubs + "/notepad.exe \" \"$@\" >> \"" + folder + "/out\"\n");
-		Process.Start("chmod", "+x \"" + bin + "/notepad.exe \"").WaitForExit();
+		File.WriteAllText(bin + "/notepad.exe", "#!/bin/sh\n\"" + stubs + "/notepad.exe\" \"$@\" >> \"" + folder + "/out\"\n");
+		Process.Start("chmod", "+x \"" + bin + "/notepad.exe\"").WaitForExit();
 		Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
 
 		SelectEntry("notes.txt");

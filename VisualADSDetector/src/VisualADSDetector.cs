@@ -549,7 +549,7 @@ namespace VADSD
 				{
 					if (item.SubItems[3].Text == ".")
 					{
-						System.Diagnostics.Process.Start("notepad.exe ", item.SubItems[1].Text + ".");
+						System.Diagnostics.Process.Start("notepad.exe", item.SubItems[1].Text + ".");
 					}
 					else
 					{
@@ -576,11 +576,11 @@ namespace VADSD
 				{
 					if (item.SubItems[3].Text == ".")
 					{
-						System.Diagnostics.Process.Start("notepad.exe ", item.SubItems[1].Text + ".");
+						System.Diagnostics.Process.Start("notepad.exe", item.SubItems[1].Text + ".");
 					}
 					else
 					{
-						System.Diagnostics.Process.Start("notepad.exe ", item.SubItems[1].Text);
+						System.Diagnostics.Process.Start("notepad.exe", item.SubItems[1].Text);
 					}
 				}
 			}
