@@ -203,26 +203,26 @@ namespace VADSD
 
 		public static bool CopyStream(string Source, string Destination)
 		{
-			IntPtr test = (IntPtr)(-1), destinationHandle = (IntPtr)(-1);
+			IntPtr sourceHandle = (IntPtr)(-1), destinationHandle = (IntPtr)(-1);
 			FileStream source = null, destination = null;
 			try
 			{
-				test = CreateFile(Source, FileAccessAPI.GENERIC_READ, FileShare.Read,0 , FileMode.Open, FileFlags.BackupSemantics, 0);
-				if ((int)test == -1)
+				sourceHandle = CreateFile(Source, FileAccessAPI.GENERIC_READ, FileShare.Read,0 , FileMode.Open, FileFlags.BackupSemantics, 0);
+				if ((int)sourceHandle == -1)
 					throw new IOException("Cannot open " + Source);
 				destinationHandle = CreateFile(Destination, FileAccessAPI.GENERIC_WRITE, FileShare.Write, 0,FileMode.OpenOrCreate, FileFlags.BackupSemantics, 0);
 				if ((int)destinationHandle == -1)
 					throw new IOException("Cannot open " + Destination);
 
 				//Lets create a FileStream obkect from the input file string; the handles are closed below
-				source = new FileStream(test, System.IO.FileAccess.Read, false);
+				source = new FileStream(sourceHandle, System.IO.FileAccess.Read, false);
 				destination = new FileStream(destinationHandle, System.IO.FileAccess.Write, false);
 
-				byte[] Byte =  new byte[source.Length];
-				source.Read(Byte, 0, Byte.Length);
-				destination.Write(Byte, 0, Byte.Length);
+				byte[] buffer =  new byte[source.Length];
+				source.Read(buffer, 0, buffer.Length);
+				destination.Write(buffer, 0, buffer.Length);
 				// cut off what a longer destination held beyond the copy
-				destination.SetLength(Byte.Length);
+				destination.SetLength(buffer.Length);
 				destination.Close();
 				source.Close();
 
@@ -237,7 +237,7 @@ namespace VADSD
 			{
 				if (destination != null) destination.Close();
 				if (source != null) source.Close();
-				if ((int)test != -1) CloseHandle(test);
+				if ((int)sourceHandle != -1) CloseHandle(sourceHandle);
 				if ((int)destinationHandle != -1) CloseHandle(destinationHandle);
 			}
 		}

@@ -61,7 +61,7 @@ namespace VADSD
 			}
 		}
 
-		private string ExpandCommand()
+		private string SelectedItemName()
 		{
 			Shell32.IShellFolderViewDual fv = Explorer.Document as Shell32.IShellFolderViewDual;
 
@@ -205,7 +205,7 @@ namespace VADSD
 			// 
 			this.menuDelete.Index = 7;
 			this.menuDelete.Text = "Delete";
-			this.menuDelete.Click += new System.EventHandler(this.menumenuDelete_Click);
+			this.menuDelete.Click += new System.EventHandler(this.menuDelete_Click);
 			// 
 			// menuRename
 			// 
@@ -319,21 +319,21 @@ namespace VADSD
 				}
 				
 				int nrstreams = 0;
-				if (ExpandCommand() != fileSelected || ForceUpdate)
+				if (SelectedItemName() != fileSelected || ForceUpdate)
 				{
 					StreamsView.Items.Clear();
-					fileSelected = ExpandCommand();
+					fileSelected = SelectedItemName();
 
-					ADS[] streamnames = NTFS.ReadStreams(CurrentDir + "\\" + fileSelected);
+					ADS[] streams = NTFS.ReadStreams(CurrentDir + "\\" + fileSelected);
 
-					foreach (ADS streamname in streamnames)
+					foreach (ADS stream in streams)
 					{
-						Uri test = new Uri(streamname.FullStreamName, true);
-						ListViewItem temp = new ListViewItem(new string[]{streamname.StreamName,
-														test.LocalPath,
-														streamname.Size.ToString(),
-														streamname.Extention},
-														IconHandler.GetIcon(streamname.Extention));
+						Uri location = new Uri(stream.FullStreamName, true);
+						ListViewItem temp = new ListViewItem(new string[]{stream.StreamName,
+														location.LocalPath,
+														stream.Size.ToString(),
+														stream.Extention},
+														IconHandler.GetIcon(stream.Extention));
 
 						StreamsView.Items.Add(temp);
 						nrstreams++;
@@ -371,7 +371,7 @@ namespace VADSD
 		}
 		#region ContextMenu Events
 
-		private void menumenuDelete_Click(object sender, System.EventArgs e)
+		private void menuDelete_Click(object sender, System.EventArgs e)
 		{
 			try
 			{
