@@ -172,7 +172,7 @@ namespace VADSD
 
 							ADS temp = new ADS();
 							temp.StreamName = sName;
-							temp.FullStreamName = filepath + ":" + sName;
+							temp.FullStreamName = filepath + STREAM_SEP + sName;
 							temp.Size = StreamINFO.Size.QuadPart();
 							result.Add(temp);
 						}

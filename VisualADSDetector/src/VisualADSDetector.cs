@@ -51,8 +51,7 @@ namespace VADSD
 			{
 				try
 				{
-					Uri test = new Uri(Explorer.LocationURL, true);
-					return test.LocalPath;
+					return new Uri(Explorer.LocationURL, true).LocalPath;
 				}
 				catch
 				{
@@ -491,10 +490,7 @@ namespace VADSD
 				counter++;
 			}
 
-			DataFormats.Format format = System.Windows.Forms.DataFormats.GetFormat(System.Windows.Forms.DataFormats.FileDrop);
-			DataObject DataObject = new DataObject(format.Name, droplist);
-
-			Clipboard.SetDataObject(DataObject);
+			Clipboard.SetDataObject(new DataObject(DataFormats.FileDrop, droplist));
 		}
 
 		private void menuRename_Click(object sender, System.EventArgs e)
